@@ -68,18 +68,21 @@ namespace DesktopLauncher {
                                 p.FileName = fileName;
                                 p.Arguments = fileArgs;
 
-                                if (runAsAdmin && Environment.OSVersion.Version.Major >= 6 && fileName.EndsWith(".exe")) {
+                                if (runAsAdmin && Environment.OSVersion.Version.Major >= 6 && fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) {
                                     p.Verb = "runas";
                                 }
 
-                                System.Diagnostics.Process.Start(p);
+                                if (MessageBox.Show(Strings.ConfirmStart + "\n" + workingDirectory + fileName + " " + fileArgs,
+                                    "Pin Anything Launcher", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
+                                    System.Diagnostics.Process.Start(p);
+                                }
                             }
                         } catch (Exception exc) {
                             string diagnostic = string.Empty;
                             try {
-                                File.OpenRead(workingDirectory + fileName);
+                                File.OpenRead(workingDirectory + fileName).Dispose();
                             } catch (Exception exc2) {
-                                diagnostic = exc2.Message + "\n" + exc2.GetType().FullName + "\n" + exc.HResult;
+                                diagnostic = exc2.Message + "\n" + exc2.GetType().FullName + "\n" + exc2.HResult;
                             }
 
                             MessageBox.Show(exc.Message + "\n" + workingDirectory + fileName + " " + fileArgs
@@ -98,7 +101,7 @@ namespace DesktopLauncher {
 
         private void ReadCommand(string arg) {
             string[] mainSplitted = arg.Split(new[] { "//" }, StringSplitOptions.None);
-            string info = mainSplitted[1];
+            string info = mainSplitted.Length > 1 ? mainSplitted[1] : string.Empty;
             string[] pathSplitted = info.Split('/');
             commandRecognized = true;
 
@@ -179,7 +182,7 @@ namespace DesktopLauncher {
             for (int i = 1; i < splitPath.Length - 1; i++) {
                 dir += splitPath[i] + "\\";
             }
-            if (folder) {
+            if (folder && splitPath.Length > 1) {
                 dir += splitPath[splitPath.Length - 1] + "\\";
             }
 
