@@ -61,9 +61,9 @@ namespace DesktopLauncher {
 
                         try {
                             if (string.IsNullOrEmpty(fileName)) {
-                                System.Diagnostics.Process.Start(workingDirectory);
+                                Process.Start(workingDirectory);
                             } else {
-                                System.Diagnostics.ProcessStartInfo p = new System.Diagnostics.ProcessStartInfo();
+                                ProcessStartInfo p = new ProcessStartInfo();
                                 p.WorkingDirectory = workingDirectory;
                                 p.FileName = fileName;
                                 p.Arguments = fileArgs;
@@ -74,7 +74,7 @@ namespace DesktopLauncher {
 
                                 if (MessageBox.Show(Strings.ConfirmStart + "\n" + workingDirectory + fileName + " " + fileArgs,
                                     "Pin Anything Launcher", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
-                                    System.Diagnostics.Process.Start(p);
+                                    Process.Start(p);
                                 }
                             }
                         } catch (Exception exc) {
