@@ -198,7 +198,7 @@ namespace DesktopLauncher {
             string[] splitFilename = fileName.Split('.');
 
             if (splitFilename.Length > 1) {
-                return fileName.Substring(0, fileName.Length - splitFilename[splitFilename.Length - 1].Length - 1); ;
+                return fileName.Substring(0, fileName.Length - splitFilename[splitFilename.Length - 1].Length - 1);
             }
             return string.Empty;
         }
